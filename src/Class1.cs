@@ -186,7 +186,7 @@ namespace PrilaRo.NoCompress
                     }
                 }
                 else if (subPath == "\\system\\makeupdate.aspx"
-                || subPath.IndexOf("\\thumbs.db") == subPath.Length - 10
+                || subPath.EndsWith("\\thumbs.db")
                 || File.GetLastWriteTime(file) < minDate
                 || file.Substring(file.Length - 7) == ".csproj"
                 || file.Substring(file.Length - 12) == ".csproj.user"
