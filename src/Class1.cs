@@ -170,9 +170,9 @@ namespace PrilaRo.NoCompress
                 if (subPath.IndexOf("\\bin") == 0)
                 {
                     string aspFile = subPath.Substring(subPath.LastIndexOf("\\") + 1);
-                    // A bin file is kept only when its name occurs within the comma-wrapped
-                    // txtBinFile list.
-                    if (("," + txtBinFile.ToLower() + ",").IndexOf(aspFile) < 0)
+                    // A bin file is kept only when its whole name is one of the comma-separated
+                    // txtBinFile names.
+                    if (("," + txtBinFile.ToLower() + ",").IndexOf("," + aspFile + ",") < 0)
                     {
                         continue;
                     }
@@ -180,7 +180,7 @@ namespace PrilaRo.NoCompress
                 else if (subPath.IndexOf("\\update") == 0)
                 {
                     // Under update, only the one file named by currentSqlFile is kept.
-                    if (subPath != "\\update\\" + currentSqlFile)
+                    if (subPath != "\\update\\" + currentSqlFile.ToLower())
                     {
                         continue;
                     }
