@@ -169,10 +169,10 @@ namespace PrilaRo.NoCompress
                 string subPath = file.Substring(parentDir.Length).ToLower();
                 if (subPath.IndexOf("\\bin") == 0)
                 {
-                    string aspFile = subPath.Substring(subPath.LastIndexOf("\\") + 1);
+                    string binFileName = subPath.Substring(subPath.LastIndexOf("\\") + 1);
                     // A bin file is kept only when its whole name is one of the comma-separated
                     // txtBinFile names.
-                    if (("," + txtBinFile.ToLower() + ",").IndexOf("," + aspFile + ",") < 0)
+                    if (("," + txtBinFile.ToLower() + ",").IndexOf("," + binFileName + ",") < 0)
                     {
                         continue;
                     }
@@ -343,19 +343,19 @@ namespace PrilaRo.NoCompress
                 }
                 // Stored names begin with a backslash, which is why the trailing one was trimmed
                 // from dirPath: "C:\out" + "\a.txt" gives "C:\out\a.txt".
-                string UrlPath = dirPath + item.FileName;
+                string filePath = dirPath + item.FileName;
                 // Entries whose resolved path leaves the target folder, for example through "..",
                 // are skipped without any error.
-                if (!Path.GetFullPath(UrlPath).StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
+                if (!Path.GetFullPath(filePath).StartsWith(rootPath, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
-                string path = Path.GetDirectoryName(UrlPath);
+                string path = Path.GetDirectoryName(filePath);
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
                 }
-                using (FileStream fs = new FileStream(UrlPath, FileMode.Create, FileAccess.Write))
+                using (FileStream fs = new FileStream(filePath, FileMode.Create, FileAccess.Write))
                 {
                     fs.Write(item.FileBuffer, 0, item.FileBuffer.Length);
                     fs.Close();
