@@ -106,8 +106,7 @@ namespace PrilaRo.NoCompress
                 {
                     formater.Serialize(fs, list);
                     fs.Position = 0;
-                    MemoryStream ms = CreateCompressFile(fs);
-                    return ms;
+                    return CreateCompressFile(fs);
                 }
             }
             catch
@@ -286,14 +285,9 @@ namespace PrilaRo.NoCompress
                 // The position is rewound so that deserialization starts at the first byte that
                 // was written.
                 ms.Position = 0;
-                {
-                    IFormatter formatter = new BinaryFormatter();
-                    formatter.Binder = new FileListBinder();
-                    {
-                        List<SerializeFileInfo> list = (List<SerializeFileInfo>)formatter.Deserialize(ms);
-                        return list;
-                    }
-                }
+                IFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new FileListBinder();
+                return (List<SerializeFileInfo>)formatter.Deserialize(ms);
             }
         }
         /// <summary>
